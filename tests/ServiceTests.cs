@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Threading;
+using Xunit;
+
+namespace CallaVio.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void StartedServiceAnswersGetXmlFieldsOverIpc()
+        {
+            String root = Layout.NewRoot();
+            Directory.CreateDirectory(root + "/AssetAgent");
+            File.WriteAllText(root + "/AssetAgent/hpasset.xml", Layout.Cim("Win32_ComputerSystemProduct/IdentifyingNumber/CZC0001", "Win32_ComputerSystem/Model/Desk (XY12)"));
+            System.Diagnostics.Process service = Layout.Start(Layout.Repo + "/stubs/start.sh", root);
+            try
+            {
+                ChannelServices.RegisterChannel(new IpcClientChannel(), false);
+                ActiveSupportLibrary asl = (ActiveSupportLibrary)Activator.GetObject(typeof(ActiveSupportLibrary), "ipc://HPASLService/ActiveSupportLibrary");
+                csSettings fields = null;
+                for (int i = 0; fields == null; i++)
+                {
+                    try
+                    {
+                        fields = asl.getXmlFields();
+                    }
+                    catch (RemotingException)
+                    {
+                        Assert.True(i < 120, "the service did not answer");
+                        Thread.Sleep(1000);
+                    }
+                }
+                Assert.Equal("CZC0001", fields.strSerial);
+                Assert.Equal("XY12", fields.strMfgSku);
+                Assert.Equal("Ok", fields.strStatus);
+            }
+            finally
+            {
+                Layout.Run("kill", File.ReadAllText(root + "/service.lock").Trim());
+                Assert.True(service.WaitForExit(30000));
+            }
+        }
+
+        [Fact]
+        public void GetXmlFieldsReducesTheModel()
+        {
+            String file = Layout.Root + "/AssetAgent/hpasset.xml";
+            String[] models = { "Model (ABC123)", "ABC123", "Pro 1234 AB1#XYZ", "AB1#XYZ", "Plain 1234", "Plain 1234" };
+            for (int i = 0; i < models.Length; i += 2)
+            {
+                File.WriteAllText(file, Layout.Cim("Win32_ComputerSystemProduct/IdentifyingNumber/CZC0002", "Win32_ComputerSystem/Model/" + models[i]));
+                Assert.Equal(models[i + 1], new ActiveSupportLibrary().getXmlFields().strMfgSku);
+            }
+
+            File.WriteAllText(file, Layout.Cim("Win32_ComputerSystemProduct/IdentifyingNumber/CZC0002"));
+            Assert.ThrowsAny<Exception>(() => new ActiveSupportLibrary().getXmlFields());
+        }
+    }
+}

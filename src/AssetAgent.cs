@@ -331,13 +331,13 @@ namespace CallaVio
                 }
 
                 //Check to see that the file exist, if the file exist delete it, then rewrite it
-                if (File.Exists(HCSettings.getSystemInfoPath() + "systeminfoaa.xml"))
+                if (File.Exists(HCSettings.getSystemInfoPath() + "SystemInfoAA.xml"))
                 {
                     try
                     {
                         // The old output is removed first, so a stale file cannot be taken for
                         // this run's result.
-                        File.Delete(HCSettings.getSystemInfoPath() + "systeminfoaa.xml");
+                        File.Delete(HCSettings.getSystemInfoPath() + "SystemInfoAA.xml");
                     }
                     catch (IOException)
                     {
@@ -389,8 +389,9 @@ namespace CallaVio
 
         /// <summary>
         /// Runs when the script exits. It releases the HPAsset lock and, for full runs only, copies
-        /// SystemInfoAA.xml to SystemInfoSI.xml. Loading and saving through XmlDocument means a
-        /// malformed file throws and no copy is written. Every error here is swallowed.
+        /// SystemInfoAA.xml to SystemInfoSI.xml, then writes HealthCheckAA.xml through filterXml.
+        /// Loading and saving through XmlDocument means a malformed file throws and no copy is
+        /// written. Every error here is swallowed.
         /// </summary>
         private void AAProcessExited(Object source, EventArgs e)
         {
@@ -412,6 +413,8 @@ namespace CallaVio
                     doc.LoadXml(temp);
                     doc.Save(HCSettings.getSystemInfoPath() + "SystemInfoSI.xml");
                 }
+
+                filterXml();
             }
             catch
             {
@@ -426,6 +429,8 @@ namespace CallaVio
         private void filterXml()
         {
             Boolean blnIsGood = false;
+            // The exit handler can run more than once for one run, so each call starts afresh.
+            strNodes = "";
 
             try
             {
@@ -483,8 +488,6 @@ namespace CallaVio
 									int icount = xnList.Count;
 									for(int i = 0; i < icount; i++)
 									{   
-										// strNodes is not cleared first, so each call appends to
-										// whatever an earlier call on this instance left there.
 										strNodes = strNodes + xnList.Item(i).OuterXml;
 									}
 									

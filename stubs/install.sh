@@ -4,10 +4,15 @@
 # the HealthCheck settings and the empty HPAsset and ActiveCheck lock tokens.
 # Usage: stubs/install.sh ROOT
 set -e
+stubs=$(cd "$(dirname "$0")" && pwd)
 mkdir -p "$1"
 ROOT=$(cd "$1" && pwd)
 cd "$ROOT"
 mkdir -p HealthCheck/tools HealthCheck/guid ActiveCheck/Resources AssetAgent Log
+# The tools the asset run copies into place: the script (its stand-in), and empty placeholders
+# for the collector and its configuration
+cp "$stubs/bin/runAssetAgent.wsf" HealthCheck/tools/
+touch HealthCheck/tools/XMLConfig_SystemInfo.ini HealthCheck/tools/XMLConfig_SystemInfoFB.ini HealthCheck/tools/SIAssetExt.exe
 ROOT="$ROOT" MONO_REGISTRY_PATH="$ROOT/registry" csharp -e '
 string root = Environment.GetEnvironmentVariable("ROOT") + "/";
 string cpss = "Software\\" + (IntPtr.Size == 8 ? "Wow6432Node\\" : "") + "Velvito-Calmelix\\CPSS\\";

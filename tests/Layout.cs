@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 //The tests share the registry and the folders of one install
@@ -33,6 +35,43 @@ namespace CallaVio.Tests
             return Path.Combine(Path.GetTempPath(), "aslservice-" + Guid.NewGuid().ToString("N"));
         }
 
+        //Sets a lock token (HPAsset or ActiveCheck) in this process, where the code under test reads it
+        public static void SetToken(String lockName, String timestamp, String expirationTime)
+        {
+            RegistryKey token = Registry.LocalMachine.OpenSubKey("Software\\" + new csSettings().set64BitPath() + "Velvito-Calmelix\\CPSS\\" + lockName, true);
+            token.SetValue("timestamp", timestamp);
+            token.SetValue("expirationtime", expirationTime);
+        }
+
+        public static String Token(String lockName)
+        {
+            return (String)Registry.LocalMachine.OpenSubKey("Software\\" + new csSettings().set64BitPath() + "Velvito-Calmelix\\CPSS\\" + lockName).GetValue("timestamp");
+        }
+
+        public static String Minutes(int offset)
+        {
+            return DateTime.Now.AddMinutes(offset).ToString("yyyyMMddHHmm");
+        }
+
+        //The script's exit is handled on another thread under Mono, and can be handled twice:
+        //wait for what it writes, then for the handler to end
+        public static void WaitFor(String path)
+        {
+            for (int i = 0; !File.Exists(path); i++)
+            {
+                Assert.True(i < 200, path + " was not written");
+                Thread.Sleep(100);
+            }
+            Thread.Sleep(1000);
+        }
+
+        //The arguments the stand-in scripts were started with, one line a start
+        public static String[] StandInLog()
+        {
+            String log = Root + "/stand-in.log";
+            return File.Exists(log) ? File.ReadAllLines(log) : new String[0];
+        }
+
         public static Process Start(String fileName, String arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(fileName, arguments);
@@ -47,14 +86,19 @@ namespace CallaVio.Tests
             Assert.Equal(0, process.ExitCode);
         }
 
-        //A CIM document of the form the asset script writes, one INSTANCE a "class/property/value"
+        //A CIM document of the form the asset script writes, one INSTANCE a "class/property/value[/property/value]"
         public static String Cim(params String[] instances)
         {
             String xml = "";
             foreach (String instance in instances)
             {
                 String[] parts = instance.Split('/');
-                xml += "<INSTANCE CLASSNAME='" + parts[0] + "'><PROPERTY NAME='" + parts[1] + "'><VALUE>" + parts[2] + "</VALUE></PROPERTY></INSTANCE>";
+                xml += "<INSTANCE CLASSNAME='" + parts[0] + "'>";
+                for (int i = 1; i < parts.Length; i += 2)
+                {
+                    xml += "<PROPERTY NAME='" + parts[i] + "'><VALUE>" + parts[i + 1] + "</VALUE></PROPERTY>";
+                }
+                xml += "</INSTANCE>";
             }
             return "<CIM><MESSAGE><MULTIREQ><SIMPLEREQ><IMETHODCALL><IPARAMVALUE>" + xml + "</IPARAMVALUE></IMETHODCALL></SIMPLEREQ></MULTIREQ></MESSAGE></CIM>";
         }

@@ -429,7 +429,8 @@ namespace CallaVio
         private void filterXml()
         {
             Boolean blnIsGood = false;
-            // The exit handler can run more than once for one run, so each call starts afresh.
+            // Closing the process inside the exit handler lets Mono raise Exited a second time,
+            // so the handler can run twice for one run: each call starts afresh.
             strNodes = "";
 
             try

@@ -280,7 +280,7 @@ namespace CallaVio
 
             try
             {
-                DirectoryInfo dir = new DirectoryInfo(strPath + @"Guid\");
+                DirectoryInfo dir = new DirectoryInfo(strPath + @"guid\");
                 System.IO.FileSystemInfo[] info = dir.GetFileSystemInfos();
                 for (int x = 0; x < info.Length; x++)
                 {
@@ -290,14 +290,14 @@ namespace CallaVio
                         {
                             try
                             {
-                                if (!File.Exists(@"c:\windows\help\oem\scripts\" + info[x].Name))
+                                if (!File.Exists(Environment.GetEnvironmentVariable("windir") + @"\help\oem\scripts\" + info[x].Name))
                                 {
-                                    File.Move(info[x].FullName, @"c:\windows\help\oem\scripts\" + info[x].Name);
+                                    File.Move(info[x].FullName, Environment.GetEnvironmentVariable("windir") + @"\help\oem\scripts\" + info[x].Name);
                                 }
                                 else
                                 {
-                                    File.Delete(@"c:\windows\help\oem\scripts\" + info[x].Name);
-                                    File.Move(info[x].FullName, @"c:\windows\help\oem\scripts\" + info[x].Name);
+                                    File.Delete(Environment.GetEnvironmentVariable("windir") + @"\help\oem\scripts\" + info[x].Name);
+                                    File.Move(info[x].FullName, Environment.GetEnvironmentVariable("windir") + @"\help\oem\scripts\" + info[x].Name);
                                 }
 
                             }
@@ -445,11 +445,11 @@ namespace CallaVio
                     CultureInfo enUSCulture = new CultureInfo("en-US");
                     DateTime strStartTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
                     strStartTime.ToString("yyyyMMddHHmm");
-                    if (Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"MellaDor\CPSS\ActiveCheck").GetValue("timestamp") != null && Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"MellaDor\CPSS\ActiveCheck").GetValue("expirationtime") != null)
+                    if (Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp") != null && Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("expirationtime") != null)
                     {
 
-                        Object oExp = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"MellaDor\CPSS\ActiveCheck").GetValue("expirationtime");
-                        Object ostampsAA = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"MellaDor\CPSS\ActiveCheck").GetValue("timestamp");
+                        Object oExp = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("expirationtime");
+                        Object ostampsAA = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp");
                         if (ostampsAA.ToString().Length > 0 && oExp.ToString().Length > 0)
                         {
                             string strTime = ostampsAA.ToString();
@@ -488,7 +488,7 @@ namespace CallaVio
         //Check if the Sysinfo agent is running.  This locks out Health Check until sysinfo is done.
         internal bool isSysInfoRunning()
         {
-            RegistryKey oSem = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"MellaDor\CPSS\HPAsset");
+            RegistryKey oSem = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\HPAsset");
             if (oSem != null)
             {
                 string strTime = (string)oSem.GetValue("timestamp");
@@ -524,8 +524,8 @@ namespace CallaVio
                 CultureInfo enUSCulture = new CultureInfo("en-US");
                 DateTime strStartTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
 
-                Object oExp = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"MellaDor\CPSS\HPAsset").GetValue("expirationtime");
-                Object ostampsAA = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"MellaDor\CPSS\HPAsset").GetValue("timestamp");
+                Object oExp = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\HPAsset").GetValue("expirationtime");
+                Object ostampsAA = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\HPAsset").GetValue("timestamp");
                 string strTime = ostampsAA.ToString();
                 strTime = strTime.Substring(0, 4) + @"/" + strTime.Substring(4, 2) + @"/" + strTime.Substring(6, 2) + @" " + strTime.Substring(8, 2) + ":" + strTime.Substring(10, 2);
                 DateTime tstampAA = System.Convert.ToDateTime(strTime, enUSCulture);

@@ -13,6 +13,10 @@ mkdir -p HealthCheck/tools HealthCheck/guid ActiveCheck/Resources AssetAgent Log
 # for the collector and its configuration
 cp "$stubs/bin/runAssetAgent.wsf" HealthCheck/tools/
 touch HealthCheck/tools/XMLConfig_SystemInfo.ini HealthCheck/tools/XMLConfig_SystemInfoFB.ini HealthCheck/tools/SIAssetExt.exe
+# unzip.exe runs in HealthCheck + "tools\", a name that Mono does not map for a working folder
+ln -sfn tools 'HealthCheck/tools\'
+# The OEM help folders under windir (ROOT/c:/windows): solutions and scripts
+mkdir -p c:/windows/Help/OEM/EN c:/windows/help/oem/scripts
 ROOT="$ROOT" MONO_REGISTRY_PATH="$ROOT/registry" csharp -e '
 string root = Environment.GetEnvironmentVariable("ROOT") + "/";
 string cpss = "Software\\" + (IntPtr.Size == 8 ? "Wow6432Node\\" : "") + "Velvito-Calmelix\\CPSS\\";

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -69,8 +68,8 @@ namespace CallaVio.Tests
         [Fact]
         public void RunWaitsOnlyForALockInsideItsWindow()
         {
-            RunWaitsUntilTheTokenIsEmptied("HPAsset");
-            RunWaitsUntilTheTokenIsEmptied("ActiveCheck");
+            Layout.RunWaitsUntilTheTokenIsEmptied("HPAsset", delegate() { new ActiveSupportLibrary().runAssetAgent(true); });
+            Layout.RunWaitsUntilTheTokenIsEmptied("ActiveCheck", delegate() { new ActiveSupportLibrary().runAssetAgent(true); });
 
             int runs = Layout.StandInLog().Length;
             Layout.SetToken("HPAsset", Layout.Minutes(-60), "10");
@@ -80,19 +79,6 @@ namespace CallaVio.Tests
             Layout.SetToken("ActiveCheck", "not a stamp", "10");
             new ActiveSupportLibrary().runAssetAgent(true);
             Assert.Equal(runs + 2, Layout.StandInLog().Length);
-        }
-
-        private void RunWaitsUntilTheTokenIsEmptied(String lockName)
-        {
-            int runs = Layout.StandInLog().Length;
-            Layout.SetToken(lockName, Layout.Minutes(0), "10");
-            Thread run = new Thread(delegate() { new ActiveSupportLibrary().runAssetAgent(true); });
-            run.Start();
-            Thread.Sleep(3000);
-            Assert.Equal(runs, Layout.StandInLog().Length);
-            Layout.SetToken(lockName, "", "");
-            Assert.True(run.Join(30000), "the run did not go on after " + lockName + " was emptied");
-            Assert.Equal(runs + 1, Layout.StandInLog().Length);
         }
 
         [Fact]

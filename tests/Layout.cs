@@ -72,6 +72,20 @@ namespace CallaVio.Tests
             return File.Exists(log) ? File.ReadAllLines(log) : new String[0];
         }
 
+        //A run started while the token is inside its window starts its script only once the token is emptied
+        public static void RunWaitsUntilTheTokenIsEmptied(String lockName, ThreadStart run)
+        {
+            int runs = StandInLog().Length;
+            SetToken(lockName, Minutes(0), "10");
+            Thread thread = new Thread(run);
+            thread.Start();
+            Thread.Sleep(3000);
+            Assert.Equal(runs, StandInLog().Length);
+            SetToken(lockName, "", "");
+            Assert.True(thread.Join(30000), "the run did not go on after " + lockName + " was emptied");
+            Assert.Equal(runs + 1, StandInLog().Length);
+        }
+
         public static Process Start(String fileName, String arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(fileName, arguments);

@@ -14,8 +14,9 @@ namespace CallaVio.Tests
         public void StartedServiceAnswersGetXmlFieldsOverIpc()
         {
             String root = Layout.NewRoot();
+            String serial = Path.GetFileName(root);
             Directory.CreateDirectory(root + "/AssetAgent");
-            File.WriteAllText(root + "/AssetAgent/hpasset.xml", Layout.Cim("Win32_ComputerSystemProduct/IdentifyingNumber/CZC0001", "Win32_ComputerSystem/Model/Desk (XY12)"));
+            File.WriteAllText(root + "/AssetAgent/hpasset.xml", Layout.Cim("Win32_ComputerSystemProduct/IdentifyingNumber/" + serial, "Win32_ComputerSystem/Model/Desk (XY12)"));
             System.Diagnostics.Process service = Layout.Start(Layout.Repo + "/stubs/start.sh", root);
             try
             {
@@ -34,13 +35,20 @@ namespace CallaVio.Tests
                         Thread.Sleep(1000);
                     }
                 }
-                Assert.Equal("CZC0001", fields.strSerial);
+                Assert.Equal(serial, fields.strSerial);
                 Assert.Equal("XY12", fields.strMfgSku);
                 Assert.Equal("Ok", fields.strStatus);
             }
             finally
             {
-                Layout.Run("kill", File.ReadAllText(root + "/service.lock").Trim());
+                if (File.Exists(root + "/service.lock"))
+                {
+                    Layout.Run("kill", File.ReadAllText(root + "/service.lock").Trim());
+                }
+                else
+                {
+                    service.Kill();
+                }
                 Assert.True(service.WaitForExit(30000));
             }
         }

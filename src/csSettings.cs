@@ -27,9 +27,14 @@ namespace CallaVio
             return "";
         }
 
+        private String getSettingsKey()
+        {
+            return "Software\\" + set64BitPath() + "Velvito-Calmelix\\CPSS\\HealthCheck";
+        }
+
         private Object getSetting(String strName)
         {
-            return Registry.LocalMachine.OpenSubKey("Software\\" + set64BitPath() + "Velvito-Calmelix\\CPSS\\HealthCheck").GetValue(strName);
+            return Registry.LocalMachine.OpenSubKey(getSettingsKey()).GetValue(strName);
         }
 
         public String getHealthCheckPath()
@@ -74,7 +79,7 @@ namespace CallaVio
 
         public void setHealthCheckLastRun()
         {
-            Registry.LocalMachine.OpenSubKey("Software\\" + set64BitPath() + "Velvito-Calmelix\\CPSS\\HealthCheck", true).SetValue("LastRun", DateTime.Now.ToString("yyyyMMddHHmm"));
+            Registry.LocalMachine.OpenSubKey(getSettingsKey(), true).SetValue("LastRun", DateTime.Now.ToString("yyyyMMddHHmm"));
         }
     }
 }

@@ -11,7 +11,7 @@ namespace CallaVio.Tests
         private String healthCheckAC = Layout.Root + "/Log/HealthCheckAC.xml";
         private String issueResults = Layout.Root + "/AssetAgent/issueresult2.xml";
         private String oemHelp = Layout.Root + "/c:/windows/Help/OEM/EN/";
-        private String settingsKey = "Software\\" + new csSettings().set64BitPath() + "Velvito-Calmelix\\CPSS\\HealthCheck";
+        private String settingsKey = Layout.CpssKey("HealthCheck");
 
         public ActiveCheckTests()
         {

@@ -35,17 +35,23 @@ namespace CallaVio.Tests
             return Path.Combine(Path.GetTempPath(), "aslservice-" + Guid.NewGuid().ToString("N"));
         }
 
+        //A key under Velvito-Calmelix\CPSS, where the settings and lock tokens are
+        public static String CpssKey(String name)
+        {
+            return "Software\\" + new csSettings().set64BitPath() + "Velvito-Calmelix\\CPSS\\" + name;
+        }
+
         //Sets a lock token (HPAsset or ActiveCheck) in this process, where the code under test reads it
         public static void SetToken(String lockName, String timestamp, String expirationTime)
         {
-            RegistryKey token = Registry.LocalMachine.OpenSubKey("Software\\" + new csSettings().set64BitPath() + "Velvito-Calmelix\\CPSS\\" + lockName, true);
+            RegistryKey token = Registry.LocalMachine.OpenSubKey(CpssKey(lockName), true);
             token.SetValue("timestamp", timestamp);
             token.SetValue("expirationtime", expirationTime);
         }
 
         public static String Token(String lockName)
         {
-            return (String)Registry.LocalMachine.OpenSubKey("Software\\" + new csSettings().set64BitPath() + "Velvito-Calmelix\\CPSS\\" + lockName).GetValue("timestamp");
+            return (String)Registry.LocalMachine.OpenSubKey(CpssKey(lockName)).GetValue("timestamp");
         }
 
         public static String Minutes(int offset)

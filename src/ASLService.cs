@@ -57,7 +57,7 @@ namespace CallaVio
 
         /// <summary>
         /// This function will start up and listen for a remoting object on startup.
-        /// Failures are ignored.
+        /// A failure is passed on, so the service does not run without its channel.
         /// </summary>
         /// <param name="args">Command line arguments (not used)</param>
         protected override void OnStart(string[] args)
@@ -68,7 +68,7 @@ namespace CallaVio
             }
             catch
             {
-                //ignore
+                throw;
             }
         }
 
@@ -91,7 +91,7 @@ namespace CallaVio
 
                 // Authorize anybody in the Users group to use it
                 props["authorizedGroup"] = translatedAccountName;
-				props["exclusiveAddressUse"] = false;    // need to set that, to allow derived channels to listen on the same URL
+				props["exclusiveAddressUse"] = true;    // no other process may listen on the same port name
 				props["typeFilterLevel"] = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
 				//create the ipc channel here, by passing the dictionary
@@ -104,7 +104,7 @@ namespace CallaVio
 			}
 			catch 
 			{
-				//ignore
+				throw;
 			}
 		}
 

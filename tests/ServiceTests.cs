@@ -38,6 +38,16 @@ namespace CallaVio.Tests
                 Assert.Equal(serial, fields.strSerial);
                 Assert.Equal("XY12", fields.strMfgSku);
                 Assert.Equal("Ok", fields.strStatus);
+
+                //A second service can't listen on the port name, so it does not run
+                System.Diagnostics.Process second = Layout.Start(Layout.Repo + "/stubs/start.sh", Layout.NewRoot());
+                bool exited = second.WaitForExit(30000);
+                if (!exited)
+                {
+                    second.Kill();
+                }
+                Assert.True(exited, "a second service runs without its channel");
+                Assert.NotEqual(0, second.ExitCode);
             }
             finally
             {

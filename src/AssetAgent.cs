@@ -36,98 +36,102 @@ namespace CallaVio
 		{  
 			try
 			{   
-                bLimitedResults = isLimited;
+				// Each wait goes round this loop again, with no upper bound, so it does not deepen
+				// the stack however long the health check stays active.
+				bool bWait;
+				do
+				{
+					bWait = false;
+                    bLimitedResults = isLimited;
 				
-				if (isHealthCheckRunning())
-				{   
-					Thread.Sleep(10000);
-					// Each wait is a nested call, not a loop. There is no upper bound, so the
-					// stack grows by one frame every 10 seconds while the health check stays
-					// active.
-					runAssetAgent(bLimitedResults);
-					
-				}
-				else
-				{   
-					//The service isnt running here, continue with the Asset Agent
-					
-					//Write tokens for expiration and timestamp
-					CultureInfo culture = new CultureInfo("en-US");
-                    DateTime oTime2 = Convert.ToDateTime(DateTime.Now, culture);
-                    String strExpirationTime = "10";
-					// This must stay in yyyyMMddHHmm form, because the reader slices it at offsets
-					// 0, 4, 6, 8 and 10. Any other layout would throw, or would parse to the wrong
-					// minute.
-					String strTimestamp = oTime2.ToString("yyyyMMddHHmm");                                                    
-					
-					//Create registry tokens to avoid multiple SA running
-                    if (Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("timestamp") != null && Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("expirationtime") != null)
+					if (isHealthCheckRunning())
 					{   
-                        Object val2 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("expirationtime");
-                        Object val3 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("timestamp");
-						// Empty tokens mean the previous run released the lock, so this run
-						// proceeds at once.
-						if (val3.ToString().Length > 0 && val2.ToString().Length > 0)
+						Thread.Sleep(10000);
+						bWait = true;
+					
+					}
+					else
+					{   
+						//The service isnt running here, continue with the Asset Agent
+					
+						//Write tokens for expiration and timestamp
+						CultureInfo culture = new CultureInfo("en-US");
+                        DateTime oTime2 = Convert.ToDateTime(DateTime.Now, culture);
+                        String strExpirationTime = "10";
+						// This must stay in yyyyMMddHHmm form, because the reader slices it at offsets
+						// 0, 4, 6, 8 and 10. Any other layout would throw, or would parse to the wrong
+						// minute.
+						String strTimestamp = oTime2.ToString("yyyyMMddHHmm");                                                    
+					
+						//Create registry tokens to avoid multiple SA running
+                        if (Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("timestamp") != null && Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("expirationtime") != null)
 						{   
-							
-							//First get the value
-							String strTimestampExp = val3.ToString();
-							
-							//Then format it
-							strTimestampExp = strTimestampExp.Substring(0, 4) + "/" + strTimestampExp.Substring(4, 2) + "/" + strTimestampExp.Substring(6, 2) + " " + strTimestampExp.Substring(8, 2) + ":" + strTimestampExp.Substring(10, 2);
-							
-							//Parse it, then add the expiration time
-							DateTime datePrior = Convert.ToDateTime(strTimestampExp, culture);
-                            // The stored stamp plus the expiration minutes gives the end of the
-                            // lock window. A stamp of 12:00 with an expiration of 10 lets a new
-                            // run start only after 12:10. Until then this instance keeps waiting.
-                            DateTime dateLater = datePrior.AddMinutes(Convert.ToDouble(val2));
-
-                            if (oTime2 > dateLater)
+                            Object val2 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("expirationtime");
+                            Object val3 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("timestamp");
+							// Empty tokens mean the previous run released the lock, so this run
+							// proceeds at once.
+							if (val3.ToString().Length > 0 && val2.ToString().Length > 0)
 							{   
-								//Its time to run the AA
+							
+								//First get the value
+								String strTimestampExp = val3.ToString();
+							
+								//Then format it
+								strTimestampExp = strTimestampExp.Substring(0, 4) + "/" + strTimestampExp.Substring(4, 2) + "/" + strTimestampExp.Substring(6, 2) + " " + strTimestampExp.Substring(8, 2) + ":" + strTimestampExp.Substring(10, 2);
+							
+								//Parse it, then add the expiration time
+								DateTime datePrior = Convert.ToDateTime(strTimestampExp, culture);
+                                // The stored stamp plus the expiration minutes gives the end of the
+                                // lock window. A stamp of 12:00 with an expiration of 10 lets a new
+                                // run start only after 12:10. Until then this instance keeps waiting.
+                                DateTime dateLater = datePrior.AddMinutes(Convert.ToDouble(val2));
+
+                                if (oTime2 > dateLater)
+								{   
+									//Its time to run the AA
+									//Set the timestamp, delete contents when the AA is done
+                                    Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset", true).SetValue("timestamp", strTimestamp);
+                                    Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset", true).SetValue("expirationtime", strExpirationTime);
+
+								
+									//Run the AA method here
+									executeAssetAgent();
+									//End
+								}
+								else
+								{   
+									//Wait before checking again for running HC or expiration
+								
+									Thread.Sleep(10000);
+									//Start over
+									bWait = true;
+									//End
+								}
+							}
+							else
+							{  
+							
 								//Set the timestamp, delete contents when the AA is done
                                 Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset", true).SetValue("timestamp", strTimestamp);
                                 Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset", true).SetValue("expirationtime", strExpirationTime);
-
-								
+							
 								//Run the AA method here
 								executeAssetAgent();
-								//End
-							}
-							else
-							{   
-								//Wait before checking again for running HC or expiration
-								
-								Thread.Sleep(10000);
-								//Start over
-								runAssetAgent(bLimitedResults);								
-								//End
+								 //End
 							}
 						}
 						else
 						{  
-							
 							//Set the timestamp, delete contents when the AA is done
                             Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset", true).SetValue("timestamp", strTimestamp);
                             Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset", true).SetValue("expirationtime", strExpirationTime);
-							
+						
 							//Run the AA method here
 							executeAssetAgent();
-							 //End
+							//End
 						}
 					}
-					else
-					{  
-						//Set the timestamp, delete contents when the AA is done
-                        Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset", true).SetValue("timestamp", strTimestamp);
-                        Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset", true).SetValue("expirationtime", strExpirationTime);
-						
-						//Run the AA method here
-						executeAssetAgent();
-						//End
-					}
-				}
+				} while (bWait);
 			}
 			catch (Exception e)
 			{   

@@ -435,38 +435,48 @@ namespace CallaVio
         {
             try
             {
-                if (isSysInfoRunning())
+                //Each wait goes round this loop again, so a long wait does not deepen the stack
+                bool bWait;
+                do
                 {
-                    Thread.Sleep(10000);
-                    runActiveCheck();
-                }
-                else
-                {
-                    CultureInfo enUSCulture = new CultureInfo("en-US");
-                    DateTime strStartTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
-                    strStartTime.ToString("yyyyMMddHHmm");
-                    if (Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp") != null && Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("expirationtime") != null)
+                    bWait = false;
+                    if (isSysInfoRunning())
                     {
-
-                        Object oExp = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("expirationtime");
-                        Object ostampsAA = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp");
-                        if (ostampsAA.ToString().Length > 0 && oExp.ToString().Length > 0)
+                        Thread.Sleep(10000);
+                        bWait = true;
+                    }
+                    else
+                    {
+                        CultureInfo enUSCulture = new CultureInfo("en-US");
+                        DateTime strStartTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
+                        strStartTime.ToString("yyyyMMddHHmm");
+                        if (Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp") != null && Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("expirationtime") != null)
                         {
-                            string strTime = ostampsAA.ToString();
-                            strTime = strTime.Substring(0, 4) + @"/" + strTime.Substring(4, 2) + @"/" + strTime.Substring(6, 2) + @" " + strTime.Substring(8, 2) + ":" + strTime.Substring(10, 2);
-                            DateTime tstampAA = System.Convert.ToDateTime(strTime, enUSCulture);
-                            DateTime texpAA = tstampAA.AddMinutes(System.Convert.ToDouble(oExp));
 
-
-                            //if the Active Check lock has expired, scan.
-                            if (strStartTime > texpAA)
+                            Object oExp = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("expirationtime");
+                            Object ostampsAA = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp");
+                            if (ostampsAA.ToString().Length > 0 && oExp.ToString().Length > 0)
                             {
-                                launchActiveCheck();
+                                string strTime = ostampsAA.ToString();
+                                strTime = strTime.Substring(0, 4) + @"/" + strTime.Substring(4, 2) + @"/" + strTime.Substring(6, 2) + @" " + strTime.Substring(8, 2) + ":" + strTime.Substring(10, 2);
+                                DateTime tstampAA = System.Convert.ToDateTime(strTime, enUSCulture);
+                                DateTime texpAA = tstampAA.AddMinutes(System.Convert.ToDouble(oExp));
+
+
+                                //if the Active Check lock has expired, scan.
+                                if (strStartTime > texpAA)
+                                {
+                                    launchActiveCheck();
+                                }
+                                else
+                                {
+                                    Thread.Sleep(10000);
+                                    bWait = true;
+                                }
                             }
                             else
                             {
-                                Thread.Sleep(10000);
-                                runActiveCheck();
+                                launchActiveCheck();
                             }
                         }
                         else
@@ -474,11 +484,7 @@ namespace CallaVio
                             launchActiveCheck();
                         }
                     }
-                    else
-                    {
-                        launchActiveCheck();
-                    }
-                }
+                } while (bWait);
             }
             catch
             {

@@ -154,7 +154,7 @@ namespace CallaVio
 			
 			if (HCRegistry != null )
 			{   
-                String strTimestampExp = (String)HCRegistry.GetValue("timestamp");
+                String strTimestampExp = (String)HCRegistry.GetValue("timestamp", "");
 				
 				//Get the value of the token and check the expiration window
 				if (strTimestampExp.Length > 0 && ActiveCheckSemaphor())

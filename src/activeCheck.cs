@@ -497,7 +497,7 @@ namespace CallaVio
             RegistryKey oSem = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\HPAsset");
             if (oSem != null)
             {
-                string strTime = (string)oSem.GetValue("timestamp");
+                string strTime = (string)oSem.GetValue("timestamp", "");
                 if (strTime.Length > 0)
                 {
                     if (AssetAgentSemaphor())

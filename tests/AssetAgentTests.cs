@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Xml;
+using Microsoft.Win32;
 using Xunit;
 
 namespace CallaVio.Tests
@@ -79,6 +80,10 @@ namespace CallaVio.Tests
             Layout.SetToken("ActiveCheck", "not a stamp", "10");
             new ActiveSupportLibrary().runAssetAgent(true);
             Assert.Equal(runs + 2, Layout.StandInLog().Length);
+
+            Registry.LocalMachine.OpenSubKey(Layout.CpssKey("ActiveCheck"), true).DeleteValue("timestamp");
+            new ActiveSupportLibrary().runAssetAgent(true);
+            Assert.Equal(runs + 3, Layout.StandInLog().Length);
         }
 
         [Fact]

@@ -121,7 +121,7 @@ namespace CallaVio
             {
                 //otherwise initialize the master xml file and write the error as the issue node
                 string strACxml = "<?xml version='1.0'?>";
-                strACxml = strACxml + "<HC_ACheck AC_Server='" + HCSettings.getACServer + "' Generated='" + strNow + "'><issue>" + ex.Message  +@"</issue></HC_ACheck>";
+                strACxml = strACxml + "<HC_ACheck AC_Server='" + System.Security.SecurityElement.Escape(HCSettings.getACServer) + "' Generated='" + strNow + "'><issue>" + System.Security.SecurityElement.Escape(ex.Message)  +@"</issue></HC_ACheck>";
                 xmlAc.LoadXml(strACxml);
                 writeResults = true;
                 
@@ -286,7 +286,7 @@ namespace CallaVio
                 {
                     if (info[x].Extension != null)
                     {
-                        if (info[x].Extension.ToLower() != ".xml" && info[x].Name != "delGuids.bat" && info[x].Attributes != FileAttributes.Directory)
+                        if (info[x].Extension.ToLower() != ".xml" && info[x].Name != "delGuids.bat" && (info[x].Attributes & FileAttributes.Directory) != FileAttributes.Directory)
                         {
                             try
                             {

@@ -62,14 +62,7 @@ namespace CallaVio
         /// <param name="args">Command line arguments (not used)</param>
         protected override void OnStart(string[] args)
         {
-            try
-            {
-                RegisterChannel();
-            }
-            catch
-            {
-                throw;
-            }
+            RegisterChannel();
         }
 
 		/// <summary>
@@ -77,35 +70,27 @@ namespace CallaVio
 		/// </summary>
 		private void RegisterChannel()
 		{
-			try
-			{
-				IDictionary props = new System.Collections.Hashtable();
-				props["portName"] = "HPASLService";
+			IDictionary props = new System.Collections.Hashtable();
+			props["portName"] = "HPASLService";
 
-                // Create a SecurityIdentifier object for BUILTIN\Users well known SID.
-                SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+            // Create a SecurityIdentifier object for BUILTIN\Users well known SID.
+            SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
 
-                // Translate the BUILTIN\Users SID to an NTAccount to get \Users group
-                // which is the only localized part of the string.
-                string translatedAccountName = sid.Translate(typeof(NTAccount)).Value;
+            // Translate the BUILTIN\Users SID to an NTAccount to get \Users group
+            // which is the only localized part of the string.
+            string translatedAccountName = sid.Translate(typeof(NTAccount)).Value;
 
-                // Authorize anybody in the Users group to use it
-                props["authorizedGroup"] = translatedAccountName;
-				props["exclusiveAddressUse"] = true;    // no other process may listen on the same port name
-				props["typeFilterLevel"] = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
+            // Authorize anybody in the Users group to use it
+            props["authorizedGroup"] = translatedAccountName;
+			props["exclusiveAddressUse"] = true;    // no other process may listen on the same port name
+			props["typeFilterLevel"] = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
-				//create the ipc channel here, by passing the dictionary
-				ipcsChan = new IpcChannel(props, null, null);
-				//register the ipc channel here
-				ChannelServices.RegisterChannel(ipcsChan, false);
-				//register our service
-				RemotingConfiguration.RegisterWellKnownServiceType(typeof(ActiveSupportLibrary), "ActiveSupportLibrary", WellKnownObjectMode.SingleCall);
-
-			}
-			catch 
-			{
-				throw;
-			}
+			//create the ipc channel here, by passing the dictionary
+			ipcsChan = new IpcChannel(props, null, null);
+			//register the ipc channel here
+			ChannelServices.RegisterChannel(ipcsChan, false);
+			//register our service
+			RemotingConfiguration.RegisterWellKnownServiceType(typeof(ActiveSupportLibrary), "ActiveSupportLibrary", WellKnownObjectMode.SingleCall);
 		}
 
 		private void writeLog(string strMessage)
@@ -150,14 +135,7 @@ namespace CallaVio
 		{
 			try
 			{
-				try
-				{
-					ChannelServices.UnregisterChannel(ipcsChan);
-				}
-				catch
-				{
-					//ignore
-				}
+				ChannelServices.UnregisterChannel(ipcsChan);
 			}
 			catch
 			{

@@ -17,7 +17,7 @@ namespace CallaVio
         private void launchActiveCheck()
         {
             ProcessStartInfo startInfo = null;
-            Process  myAAProcess = null;
+            Process  myACProcess = null;
 
             try
             {
@@ -32,12 +32,12 @@ namespace CallaVio
                 {
                     startInfo.Arguments = "/detect";
                 }
-                myAAProcess = new Process();
-                myAAProcess.StartInfo = startInfo;
-                myAAProcess.EnableRaisingEvents = true;
-                myAAProcess.Exited += new EventHandler(AAProcessExited);
-                myAAProcess.Start();
-                myAAProcess.WaitForExit();
+                myACProcess = new Process();
+                myACProcess.StartInfo = startInfo;
+                myACProcess.EnableRaisingEvents = true;
+                myACProcess.Exited += new EventHandler(ACProcessExited);
+                myACProcess.Start();
+                myACProcess.WaitForExit();
             }
             catch(Exception ex)
             {
@@ -46,7 +46,7 @@ namespace CallaVio
         }
 
         //delegate to merge Health Check results, move the scripts and guid folders to the appropriate directory
-        public void AAProcessExited(object source, System.EventArgs e)
+        public void ACProcessExited(object source, System.EventArgs e)
         {
             try
             {
@@ -96,7 +96,7 @@ namespace CallaVio
             XmlDocument xmlAc = new XmlDocument();
 
             bool writeResults = false;
-            string xacputputnodes = "";
+            string issueNodes = "";
 
             //set this date for all xml child docs
             CultureInfo enUSCulture = new CultureInfo("en-US");
@@ -105,13 +105,13 @@ namespace CallaVio
             try
             {
                 //Attempt to gather results from all AA guids
-                xacputputnodes = getObjectNodes("issueresult2.xml",sysXmlDoc);
-                xacputputnodes += getObjectNodes("issueresultmobile.xml", mobileXmlDoc);
+                issueNodes = getObjectNodes("issueresult2.xml",sysXmlDoc);
+                issueNodes += getObjectNodes("issueresultmobile.xml", mobileXmlDoc);
 
                 
                 //if this is successful initialize the master xml file and append all issues
                 string strACxml = "<?xml version='1.0'?>";
-                strACxml = strACxml + "<HC_ACheck AC_Server='" + HCSettings.getACServer +  "' Generated='" + strNow + "' HealthStatus='"+getHealthStatus() + "'>" + xacputputnodes + @"</HC_ACheck>";
+                strACxml = strACxml + "<HC_ACheck AC_Server='" + HCSettings.getACServer +  "' Generated='" + strNow + "' HealthStatus='"+getHealthStatus() + "'>" + issueNodes + @"</HC_ACheck>";
                 xmlAc.LoadXml(strACxml);
                 writeResults = true;
 
@@ -323,18 +323,18 @@ namespace CallaVio
             {
 
                 string healthCheckPath = HCSettings.getHealthCheckPath();
-                ProcessStartInfo startInfo1;
-                Process myzProcess1;
+                ProcessStartInfo delStartInfo;
+                Process delProcess;
                 try
                 {
-                    startInfo1 = new ProcessStartInfo();
-                    startInfo1.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-                    startInfo1.WorkingDirectory = healthCheckPath + @"guid";
-                    startInfo1.FileName = "delGuids.bat";
-                    myzProcess1 = new Process();
-                    myzProcess1.StartInfo = startInfo1;
-                    myzProcess1.Start();
-                    myzProcess1.WaitForExit();
+                    delStartInfo = new ProcessStartInfo();
+                    delStartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                    delStartInfo.WorkingDirectory = healthCheckPath + @"guid";
+                    delStartInfo.FileName = "delGuids.bat";
+                    delProcess = new Process();
+                    delProcess.StartInfo = delStartInfo;
+                    delProcess.Start();
+                    delProcess.WaitForExit();
                 }
                 catch (Exception delex)
                 {
@@ -342,7 +342,7 @@ namespace CallaVio
                 }
 
                 string activeCheckPath = HCSettings.getActiveCheckPath();              
-                string fileName = healthCheckPath + @"tools" + @"\";
+                string toolsPath = healthCheckPath + @"tools\";
                 string fileUnzip = "\"" + activeCheckPath + @"Resources\guid.zip" + "\"";
                 string fileDestination = "\"" + healthCheckPath + @"\guid" + "\"";
                 string arguments = "-o -qq " + fileUnzip + " -d " + fileDestination;
@@ -350,7 +350,7 @@ namespace CallaVio
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                 startInfo.Arguments = arguments;
-                startInfo.WorkingDirectory =fileName;
+                startInfo.WorkingDirectory =toolsPath;
                 startInfo.FileName = "unzip.exe";
                 Process myProcess = new Process();
                 myProcess.StartInfo = startInfo;
@@ -368,8 +368,8 @@ namespace CallaVio
         {
             try
             {
-                string len = HCSettings.AslLanguage;
-                DirectoryInfo path = new DirectoryInfo(Environment.GetEnvironmentVariable("windir") + @"\Help\OEM\" + len + @"");
+                string strAslLanguage = HCSettings.AslLanguage;
+                DirectoryInfo path = new DirectoryInfo(Environment.GetEnvironmentVariable("windir") + @"\Help\OEM\" + strAslLanguage);
                 try
                 {
                     foreach (FileSystemInfo fi in path.GetFileSystemInfos("*h1s.ret"))
@@ -381,9 +381,9 @@ namespace CallaVio
                 {
                 }
 
-                foreach (FileSystemInfo f in path.GetFileSystemInfos("*prjSolutions_" + len + ".h1s"))
+                foreach (FileSystemInfo f in path.GetFileSystemInfos("*prjSolutions_" + strAslLanguage + ".h1s"))
                 {
-                    File.Move(f.FullName, Environment.GetEnvironmentVariable("windir") + @"\Help\OEM\" + len + @"\" + f.Name + ".ret");
+                    File.Move(f.FullName, Environment.GetEnvironmentVariable("windir") + @"\Help\OEM\" + strAslLanguage + @"\" + f.Name + ".ret");
                 }
 
             }
@@ -408,7 +408,7 @@ namespace CallaVio
                     deleteSolutionFiles();
                     
 
-                    string fileName = strHealthCheckPath + @"tools" + @"\";
+                    string toolsPath = strHealthCheckPath + @"tools\";
                     string fileUnzip = "\"" + strActiveCheckPath + @"Resources\" + HCSettings.AslLanguage + @"\hcsolutions.zip" + "\"";
                     string fileDestination = "\"" + Environment.GetEnvironmentVariable("windir") + @"\Help\OEM\" + HCSettings.AslLanguage + "\"";
                     string arguments = "-o -qq " + fileUnzip + " -d " + fileDestination;
@@ -416,7 +416,7 @@ namespace CallaVio
                     ProcessStartInfo startInfo = new ProcessStartInfo();
                     startInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     startInfo.Arguments = arguments;
-                    startInfo.WorkingDirectory = fileName;
+                    startInfo.WorkingDirectory = toolsPath;
                     startInfo.FileName = "unzip.exe";
                     Process myProcess = new Process();
                     myProcess.StartInfo = startInfo;
@@ -448,23 +448,23 @@ namespace CallaVio
                     else
                     {
                         CultureInfo enUSCulture = new CultureInfo("en-US");
-                        DateTime strStartTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
-                        strStartTime.ToString("yyyyMMddHHmm");
+                        DateTime startTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
+                        startTime.ToString("yyyyMMddHHmm");
                         if (Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp") != null && Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("expirationtime") != null)
                         {
 
                             Object oExp = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("expirationtime");
-                            Object ostampsAA = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp");
-                            if (ostampsAA.ToString().Length > 0 && oExp.ToString().Length > 0)
+                            Object ostampAC = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp");
+                            if (ostampAC.ToString().Length > 0 && oExp.ToString().Length > 0)
                             {
-                                string strTime = ostampsAA.ToString();
+                                string strTime = ostampAC.ToString();
                                 strTime = strTime.Substring(0, 4) + @"/" + strTime.Substring(4, 2) + @"/" + strTime.Substring(6, 2) + @" " + strTime.Substring(8, 2) + ":" + strTime.Substring(10, 2);
-                                DateTime tstampAA = System.Convert.ToDateTime(strTime, enUSCulture);
-                                DateTime texpAA = tstampAA.AddMinutes(System.Convert.ToDouble(oExp));
+                                DateTime tstampAC = System.Convert.ToDateTime(strTime, enUSCulture);
+                                DateTime texpAC = tstampAC.AddMinutes(System.Convert.ToDouble(oExp));
 
 
                                 //if the Active Check lock has expired, scan.
-                                if (strStartTime > texpAA)
+                                if (startTime > texpAC)
                                 {
                                     launchActiveCheck();
                                 }
@@ -528,7 +528,7 @@ namespace CallaVio
             try
             {
                 CultureInfo enUSCulture = new CultureInfo("en-US");
-                DateTime strStartTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
+                DateTime startTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
 
                 Object oExp = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\HPAsset").GetValue("expirationtime");
                 Object ostampsAA = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\HPAsset").GetValue("timestamp");
@@ -537,7 +537,7 @@ namespace CallaVio
                 DateTime tstampAA = System.Convert.ToDateTime(strTime, enUSCulture);
                 DateTime texpAA = tstampAA.AddMinutes(System.Convert.ToDouble(oExp));
 
-                if (strStartTime > texpAA)
+                if (startTime > texpAA)
                 {
                     return false;
                 }

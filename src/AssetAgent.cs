@@ -56,7 +56,7 @@ namespace CallaVio
 					
 						//Write tokens for expiration and timestamp
 						CultureInfo culture = new CultureInfo("en-US");
-                        DateTime oTime2 = Convert.ToDateTime(DateTime.Now, culture);
+                        DateTime oTime2 = DateTime.Now;
                         String strExpirationTime = "10";
 						// This must stay in yyyyMMddHHmm form, because the reader slices it at offsets
 						// 0, 4, 6, 8 and 10. Any other layout would throw, or would parse to the wrong
@@ -189,7 +189,7 @@ namespace CallaVio
 			{   
 				//Determine if we are still in the expiration window
 				CultureInfo culture = new CultureInfo("en-US");
-                DateTime oTime2 = Convert.ToDateTime(DateTime.Now, culture);
+                DateTime oTime2 = DateTime.Now;
                 Object val2 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\ActiveCheck").GetValue("expirationtime");
                 Object val3 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\ActiveCheck").GetValue("timestamp");
 				

@@ -99,8 +99,7 @@ namespace CallaVio
             string issueNodes = "";
 
             //set this date for all xml child docs
-            CultureInfo enUSCulture = new CultureInfo("en-US");
-            string strNow = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture).ToString();
+            string strNow = DateTime.Now.ToString();
 
             try
             {
@@ -448,8 +447,7 @@ namespace CallaVio
                     else
                     {
                         CultureInfo enUSCulture = new CultureInfo("en-US");
-                        DateTime startTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
-                        startTime.ToString("yyyyMMddHHmm");
+                        DateTime startTime = DateTime.Now;
                         if (Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("timestamp") != null && Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\ActiveCheck").GetValue("expirationtime") != null)
                         {
 
@@ -528,7 +526,7 @@ namespace CallaVio
             try
             {
                 CultureInfo enUSCulture = new CultureInfo("en-US");
-                DateTime startTime = System.Convert.ToDateTime(System.DateTime.Now, enUSCulture);
+                DateTime startTime = DateTime.Now;
 
                 Object oExp = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\HPAsset").GetValue("expirationtime");
                 Object ostampsAA = Registry.LocalMachine.OpenSubKey(@"Software\" + HCSettings.set64BitPath() + @"Velvito-Calmelix\CPSS\HPAsset").GetValue("timestamp");

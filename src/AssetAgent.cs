@@ -56,25 +56,25 @@ namespace CallaVio
 					
 						//Write tokens for expiration and timestamp
 						CultureInfo culture = new CultureInfo("en-US");
-                        DateTime oTime2 = DateTime.Now;
+                        DateTime oTimeNow = DateTime.Now;
                         String strExpirationTime = "10";
 						// This must stay in yyyyMMddHHmm form, because the reader slices it at offsets
 						// 0, 4, 6, 8 and 10. Any other layout would throw, or would parse to the wrong
 						// minute.
-						String strTimestamp = oTime2.ToString("yyyyMMddHHmm");                                                    
+						String strTimestamp = oTimeNow.ToString("yyyyMMddHHmm");                                                    
 					
 						//Create registry tokens to avoid multiple SA running
                         if (Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("timestamp") != null && Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("expirationtime") != null)
 						{   
-                            Object val2 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("expirationtime");
-                            Object val3 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("timestamp");
+                            Object oExp = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("expirationtime");
+                            Object oStamp = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\HPAsset").GetValue("timestamp");
 							// Empty tokens mean the previous run released the lock, so this run
 							// proceeds at once.
-							if (val3.ToString().Length > 0 && val2.ToString().Length > 0)
+							if (oStamp.ToString().Length > 0 && oExp.ToString().Length > 0)
 							{   
 							
 								//First get the value
-								String strTimestampExp = val3.ToString();
+								String strTimestampExp = oStamp.ToString();
 							
 								//Then format it
 								strTimestampExp = strTimestampExp.Substring(0, 4) + "/" + strTimestampExp.Substring(4, 2) + "/" + strTimestampExp.Substring(6, 2) + " " + strTimestampExp.Substring(8, 2) + ":" + strTimestampExp.Substring(10, 2);
@@ -84,9 +84,9 @@ namespace CallaVio
                                 // The stored stamp plus the expiration minutes gives the end of the
                                 // lock window. A stamp of 12:00 with an expiration of 10 lets a new
                                 // run start only after 12:10. Until then this instance keeps waiting.
-                                DateTime dateLater = datePrior.AddMinutes(Convert.ToDouble(val2));
+                                DateTime dateLater = datePrior.AddMinutes(Convert.ToDouble(oExp));
 
-                                if (oTime2 > dateLater)
+                                if (oTimeNow > dateLater)
 								{   
 									//Its time to run the AA
 									//Set the timestamp, delete contents when the AA is done
@@ -189,20 +189,20 @@ namespace CallaVio
 			{   
 				//Determine if we are still in the expiration window
 				CultureInfo culture = new CultureInfo("en-US");
-                DateTime oTime2 = DateTime.Now;
-                Object val2 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\ActiveCheck").GetValue("expirationtime");
-                Object val3 = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\ActiveCheck").GetValue("timestamp");
+                DateTime oTimeNow = DateTime.Now;
+                Object oExp = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\ActiveCheck").GetValue("expirationtime");
+                Object oStamp = Registry.LocalMachine.OpenSubKey("Software\\" + HCSettings.set64BitPath() + "Velvito-Calmelix\\CPSS\\ActiveCheck").GetValue("timestamp");
 				
-                strTimestampExp = val3.ToString();
+                strTimestampExp = oStamp.ToString();
 				
 				//Then format it
 				strTimestampExp = strTimestampExp.Substring(0, 4) + "/" + strTimestampExp.Substring(4, 2) + "/" + strTimestampExp.Substring(6, 2) + " " + strTimestampExp.Substring(8, 2) + ":" + strTimestampExp.Substring(10, 2);
 				
 				//Parse it, then add the expiration time
 				datePrior = Convert.ToDateTime(strTimestampExp, culture);
-                DateTime dateLater = datePrior.AddMinutes(Convert.ToDouble(val2));
+                DateTime dateLater = datePrior.AddMinutes(Convert.ToDouble(oExp));
 				
-				if (oTime2 > dateLater)
+				if (oTimeNow > dateLater)
 				{   
 					//Its time to continue on, token expired
 					bActiveHC = false;
@@ -355,10 +355,7 @@ namespace CallaVio
                     }
                 }
 
-                ProcessStartInfo info = null;
-
-
-                info = new ProcessStartInfo();
+                ProcessStartInfo info = new ProcessStartInfo();
                 if (bLimitedResults)
                 {
                     info.Arguments = "/limited";
@@ -535,8 +532,7 @@ namespace CallaVio
             if (blnIsGood)
             {
                 XmlDocument docOut = new XmlDocument();
-                string x = "<?xml version='1.0'?>";  
-                docOut.LoadXml(x + "<HealthCheck>" + strNodes + "</HealthCheck>");
+                docOut.LoadXml("<?xml version='1.0'?><HealthCheck>" + strNodes + "</HealthCheck>");
 
                 //Write an output xml file to the log folder
                 docOut.Save(HCSettings.getLogPath() + "HealthCheckAA.xml");

@@ -517,7 +517,7 @@ namespace CallaVio
                 return (false);
             }
         }
-        #region asseetAgentRegistry
+        #region assetAgentRegistry
         //Check the Asset Agent registry to see if it is running and the process is open.
         //This avoids HC writing junk data to the InstMap file and gives a cooling off period 
         //for whatever AA was doing to complete.

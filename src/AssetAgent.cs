@@ -36,13 +36,14 @@ namespace CallaVio
 		{  
 			try
 			{   
+                bLimitedResults = isLimited;
+
 				// Each wait goes round this loop again, with no upper bound, so it does not deepen
 				// the stack however long the health check stays active.
 				bool bWait;
 				do
 				{
 					bWait = false;
-                    bLimitedResults = isLimited;
 				
 					if (isHealthCheckRunning())
 					{   
